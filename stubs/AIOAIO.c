@@ -176,7 +176,7 @@ uint32_t DAC_OutputCounts(uint64_t iBoard, uint32_t ch, uint64_t raw)
     CHECK_BOARD;
     if (raw == UINT64_MAX)
         return ERROR_SUCCESS;
-    return raw > 65535 ? ERROR_INVALID_PARAMETER : output(ch, (double)raw, 1);
+    return raw > 65535 ? ERROR_INVALID_PARAMETER : output(ch, raw, 1);
 }
 
 uint32_t DAC_OutputV(uint64_t iBoard, uint32_t ch, double V)
@@ -391,7 +391,7 @@ uint32_t PIO_GetDeviceHandle(uint64_t iBoard, void **hDevice)
 static uint32_t move(uint64_t iBoard, uint32_t offset, uint64_t bytes, void *data, int out)
 {
     CHECK_BOARD;
-    if ((uint64_t)offset + bytes > sizeof board.registers)
+    if (offset + bytes > sizeof board.registers)
         return ERROR_INVALID_PARAMETER;
     if (out)
         memcpy(board.registers + offset, data, bytes);
@@ -438,7 +438,7 @@ uint32_t PIO_Out32(uint64_t iBoard, uint32_t offset, uint32_t data)
 
 uint32_t PIO_INS8(uint64_t iBoard, uint32_t offset, uint32_t dataCt, uint8_t *data)
 {
-    return move(iBoard, offset, (uint64_t)dataCt, data, 0);
+    return move(iBoard, offset, dataCt, data, 0);
 }
 
 uint32_t PIO_INS16(uint64_t iBoard, uint32_t offset, uint32_t dataCt, uint16_t *data)
@@ -453,7 +453,7 @@ uint32_t PIO_INS32(uint64_t iBoard, uint32_t offset, uint32_t dataCt, uint32_t *
 
 uint32_t PIO_OUTS8(uint64_t iBoard, uint32_t Offset, uint32_t DataCt, uint8_t *Data)
 {
-    return move(iBoard, Offset, (uint64_t)DataCt, Data, 1);
+    return move(iBoard, Offset, DataCt, Data, 1);
 }
 
 uint32_t PIO_OUTS16(uint64_t iBoard, uint32_t Offset, uint32_t DataCt, uint16_t *Data)
